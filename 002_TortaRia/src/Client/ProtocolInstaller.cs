@@ -1,4 +1,3 @@
-using Shared;
 using System.IO;
 using Microsoft.Win32;
 

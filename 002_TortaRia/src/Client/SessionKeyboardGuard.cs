@@ -1,4 +1,3 @@
-using Shared;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 

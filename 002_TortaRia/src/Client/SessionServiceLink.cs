@@ -1,4 +1,3 @@
-using Shared;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
