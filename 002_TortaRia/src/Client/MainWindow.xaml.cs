@@ -230,7 +230,9 @@ public partial class MainWindow
         noticeTimer.Tick += (_, _) => DismissStatus(null!, new RoutedEventArgs());
         if (App.ManagedDesktop)
         {
-            ServerAddress.Text = "https://server.example";
+            // TORTARIA_SERVER points a managed client at another server, such as a teacher server
+            // on the same machine.
+            ServerAddress.Text = Environment.GetEnvironmentVariable("TORTARIA_SERVER") ?? "https://server.example";
             ServerAddress.IsReadOnly = true;
             Title = "TortaRia · Administrert test";
         }
