@@ -24,6 +24,7 @@ internal sealed class SessionTaskbar
     [DllImport("kernel32.dll")] private static extern bool GetSystemPowerStatus(out PowerStatus status);
     [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint process);
+    [DllImport("user32.dll")] private static extern bool SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
 
     private readonly Window window;
     private readonly Button word;
@@ -88,8 +89,12 @@ internal sealed class SessionTaskbar
     private void Refresh()
     {
         nint foreground = GetForegroundWindow();
+        nint own = new WindowInteropHelper(window).Handle;
         GetWindowThreadProcessId(foreground, out uint process);
-        if (foreground != 0 && foreground != new WindowInteropHelper(window).Handle && isSessionProcess((int)process)) target = foreground;
+        if (foreground != 0 && foreground != own && isSessionProcess((int)process)) target = foreground;
+        // The maximized main window is topmost too while locked, and comes above the bar when it
+        // is activated. -1 is HWND_TOPMOST; 0x13 is SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE.
+        SetWindowPos(own, -1, 0, 0, 0, 0, 0x13);
         // The installed layouts are looked up only when the layout has changed, not every second.
         nint current = KeyboardLayouts.Current(target);
         if (current != shownLayout)
