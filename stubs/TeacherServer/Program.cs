@@ -61,7 +61,8 @@ app.MapPost("/api/sessions/{sessionCode}/sites", (string sessionCode, AddSitesRe
         if (!NavigationPolicy.TryRule(site, out var rule)) return Results.BadRequest(new { error = "Ugyldig nettsted: " + site });
         added.Add(rule);
     }
-    // The rules are replaced whole, so a pulse never reads a half-changed list.
+    // The lock keeps two additions from losing each other's sites; the list is replaced whole, so
+    // a pulse never reads a half-changed one.
     lock (gate) rules = rules.Union(added).ToArray();
     return Results.Ok(rules);
 });
