@@ -383,7 +383,12 @@ public partial class MainWindow
                 serviceLink?.Dispose();
                 serviceLink = new VerifiedSessionLink();
                 serviceLink.Changed += (reply) => Dispatcher.BeginInvoke(() => ApplyServiceReply(reply));
-                var serviceReply = await serviceLink.StartAsync(server.GetLeftPart(UriPartial.Authority), joined!.StudentId, joined.Token, true);
+                // If the link throws, the lock set above is lifted and joined cleared before
+                // rethrowing, so the catch block treats this as a failed join, as for the desktop
+                // session.
+                Reply serviceReply;
+                try { serviceReply = await serviceLink.StartAsync(server.GetLeftPart(UriPartial.Authority), joined!.StudentId, joined.Token, true); }
+                catch { serviceLink.Dispose(); joined = null; SetCloseLocked(false); throw; }
                 ApplyServiceReply(serviceReply);
             }
             // Removing the header first keeps a second join from adding a duplicate
@@ -683,7 +688,7 @@ public partial class MainWindow
                 (ruleUri.Host != "idp.feide.no" && ruleUri.Host != "login.microsoftonline.com" && ruleUri.Host != "login.live.com" &&
                  ruleUri.Host != "sharepoint.com" && !ruleUri.Host.EndsWith(".sharepoint.com", StringComparison.OrdinalIgnoreCase)))
             .Distinct()
-            .GroupBy(rule => OfficeLabel(new Uri(rule).Host) ?? rule)
+            .GroupBy(rule => (Uri.TryCreate(rule, UriKind.Absolute, out var ruleUri) ? OfficeLabel(ruleUri.Host) : null) ?? rule)
             .Select(group => group.First())
             .ToArray();
         ResourceCount.Text = resources.Length + " tilgjengelige ressurser";
