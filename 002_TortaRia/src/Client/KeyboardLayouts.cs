@@ -84,9 +84,10 @@ internal static class KeyboardLayouts
             }
             else
             {
-                // Otherwise the key is the language id padded to eight hex digits, such as
-                // "00000414".
-                using var standard = table?.OpenSubKey(language.ToString("x8"));
+                // Otherwise the key is the device part padded to eight hex digits, such as
+                // "00000414". It can differ from the language, as for English with a Norwegian
+                // keyboard.
+                using var standard = table?.OpenSubKey(device.ToString("x8"));
                 layoutName = standard?.GetValue("Layout Text") as string;
             }
         }
