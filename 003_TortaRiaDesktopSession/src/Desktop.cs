@@ -162,7 +162,7 @@ internal sealed partial class Supervisor : IDisposable {
     string desktopName = "";
     string state = "WAITING";
     DateTime lastPulse = DateTime.UtcNow, returnDeadline = DateTime.MaxValue;
-    bool started, finished, disposed, pendingReturn;
+    bool started, finished, disposed, pendingReturn, recoveryOffered;
     public Supervisor() {
         Window = new Window { Title = "TortaRia", Width = 630, Height = 360 };
         status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 16, 0, 16) };
@@ -188,8 +188,9 @@ internal sealed partial class Supervisor : IDisposable {
             // app.
             if (finished && (client?.HasExited ?? false) && !DesktopNative.HasDocumentWindows(desktop, recoveryPanel?.Id ?? 0)) { CloseRecoveryPanel(); Window.Close(); return; }
             // If documents are still open and no panel was started, return the student and offer
-            // the panel.
-            if (finished && (client?.HasExited ?? false) && recoveryPanel == null) { Restore(); OpenRecoveryPanel(); }
+            // the panel once. A panel that fails to start is not retried, so the student is not
+            // pulled off the work desktop each second.
+            if (finished && (client?.HasExited ?? false) && recoveryPanel == null && !recoveryOffered) { recoveryOffered = true; Restore(); OpenRecoveryPanel(); }
             // The silence limit is 600 s while the state is still "WAITING" and 12 s after that.
             // Either that timeout or the client exiting ends the session.
             if (!finished && ((client?.HasExited ?? false) || DateTime.UtcNow - lastPulse > TimeSpan.FromSeconds(state == "WAITING" ? 600 : 12))) Finish("TortaRia svarte ikke. Windows er frigitt.");
