@@ -681,14 +681,15 @@ public partial class MainWindow
         if (joined is null) return;
         // Sign-in and SharePoint hosts are allowed for navigation but left out of the menu. Office
         // web hosts collapse to a single entry per app, so word.office.com and
-        // word.cloud.microsoft appear once, as "Word".
+        // word.cloud.microsoft appear once, as "Word". A rule that is not an absolute address
+        // has no entry to show, so it is left out before grouping and counting.
         var resources = joined.Rules
             .Where(rule => rule != "app:word")
-            .Where(rule => !Uri.TryCreate(rule, UriKind.Absolute, out var ruleUri) ||
+            .Where(rule => Uri.TryCreate(rule, UriKind.Absolute, out var ruleUri) &&
                 (ruleUri.Host != "idp.feide.no" && ruleUri.Host != "login.microsoftonline.com" && ruleUri.Host != "login.live.com" &&
                  ruleUri.Host != "sharepoint.com" && !ruleUri.Host.EndsWith(".sharepoint.com", StringComparison.OrdinalIgnoreCase)))
             .Distinct()
-            .GroupBy(rule => (Uri.TryCreate(rule, UriKind.Absolute, out var ruleUri) ? OfficeLabel(ruleUri.Host) : null) ?? rule)
+            .GroupBy(rule => OfficeLabel(new Uri(rule).Host) ?? rule)
             .Select(group => group.First())
             .ToArray();
         ResourceCount.Text = resources.Length + " tilgjengelige ressurser";
