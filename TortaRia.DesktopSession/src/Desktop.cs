@@ -13,7 +13,7 @@ namespace TortaRia.DesktopSession;
 
 static class DesktopNative {
     internal delegate bool WindowCallback(IntPtr window, IntPtr parameter);
-    internal const uint ReadAccess = 0x0100, FullAccess = 0x01FF;
+    internal const uint SwitchAccess = 0x0100, FullAccess = 0x01FF;
     [DllImport("user32.dll")] static extern bool PostMessage(IntPtr window, uint message, IntPtr wParam, IntPtr lParam);
     [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);
     [DllImport("user32.dll")] internal static extern bool EnumDesktopWindows(IntPtr desktop, WindowCallback callback, IntPtr parameter);
@@ -27,7 +27,7 @@ static class DesktopNative {
     [DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr handle);
     internal static bool ReturnToDefault() {
         // 0x0100 is the desktop-switch right, which is all SwitchDesktop needs.
-        IntPtr desktop = OpenDesktop("Default", 0, false, ReadAccess);
+        IntPtr desktop = OpenDesktop("Default", 0, false, SwitchAccess);
         if (desktop == IntPtr.Zero) return false;
         try { return SwitchDesktop(desktop); }
         finally { CloseDesktop(desktop); }
@@ -206,7 +206,7 @@ internal sealed partial class Supervisor : IDisposable {
         // When no service pid is reported, no desktop or pipe is created.
         if (Peer.ServicePid() == 0) { status.Text = "TortaRia-tjenesten er ikke startet. Kontakt skolens IT-ansvarlige."; Window.Show(); return; }
         try {
-            original = DesktopNative.OpenInputDesktop(0, false, DesktopNative.ReadAccess);
+            original = DesktopNative.OpenInputDesktop(0, false, DesktopNative.SwitchAccess);
             if (original == IntPtr.Zero) throw new IOException("Kan ikke åpne opprinnelig skrivebord");
             desktopName = "TortaRia_" + Guid.NewGuid().ToString("N");
             desktop = DesktopNative.CreateDesktop(desktopName, IntPtr.Zero, IntPtr.Zero, 0, DesktopNative.FullAccess, IntPtr.Zero);
