@@ -38,7 +38,7 @@ static class DesktopNative {
             GetWindowThreadProcessId(window, out uint owner);
             // 0x0010 is WM_CLOSE. It is posted, not sent, so enumeration never waits, and an
             // application may still ask to save.
-            if (owner == (uint)processId) PostMessage(window, 0x0010, IntPtr.Zero, IntPtr.Zero);
+            if (owner == processId) PostMessage(window, 0x0010, IntPtr.Zero, IntPtr.Zero);
             return true;
         }, IntPtr.Zero);
     }

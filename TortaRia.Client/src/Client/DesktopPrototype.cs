@@ -169,7 +169,7 @@ internal sealed class DesktopWindowGuard : IDisposable
             GetWindowThreadProcessId(window,out var pid);
             // wordAllowed is read for every window, so revoking it hides Word on the next tick.
             // HasExited stops a reused process id from passing as Word.
-            if ((int)pid!=Environment.ProcessId && (!wordAllowed() || !word.Any(p=>!p.HasExited && p.Id==pid)))
+            if (pid!=Environment.ProcessId && (!wordAllowed() || !word.Any(p=>!p.HasExited && p.Id==pid)))
             {
                 // Command 0 hides the window. The owning pid is stored so Dispose can tell whether
                 // the handle was reused.

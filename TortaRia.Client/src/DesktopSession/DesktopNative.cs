@@ -49,7 +49,7 @@ internal static class DesktopNative {
         EnumDesktopWindows(desktop,(window,_)=>{
             // This posts WM_CLOSE, which asks each window of the process to close and does not
             // force it.
-            if((long)ProcessId(window)==processId)PostMessage(window,0x0010,IntPtr.Zero,IntPtr.Zero);
+            if(ProcessId(window)==processId)PostMessage(window,0x0010,IntPtr.Zero,IntPtr.Zero);
             return true;
         },IntPtr.Zero);
     }

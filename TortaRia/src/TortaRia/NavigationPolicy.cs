@@ -26,8 +26,7 @@ public static class NavigationPolicy
         {
             // Rules that fail to normalize are skipped rather than failing the whole check.
             if (!TryRule(rule, out var normalized)) return false;
-            var normal = new Uri(normalized);
-            return Matches(target, normal);
+            return Matches(target, new Uri(normalized));
         });
     }
     private static bool Matches(Uri target, Uri rule)
